@@ -1,0 +1,5 @@
+namespace QuadeTia.SQLSynchronizer.Core {
+    public static class Constants {
+        public const string virtualWebserviceFileName = "QuadeTiaSqlSyncService.asmx";
+    }
+}
