@@ -17,7 +17,7 @@ namespace QuadeTia.SQLSynchronizer.Client.Core
             {
                 lock (LogExceptionLock)
                 {
-                    var file = System.IO.Path.Combine(Constants.AppDataFolderLocation, "exceptions.txt");
+                    var file = System.IO.Path.Combine(DAL.Constants.AppDataFolderLocation, "exceptions.txt");
                     var template = @"
 $time
 

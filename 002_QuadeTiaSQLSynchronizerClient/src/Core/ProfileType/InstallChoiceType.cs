@@ -1,0 +1,8 @@
+namespace QuadeTia.SQLSynchronizer.Client.Core.ProfileType
+{
+    public enum InstallChoiceType
+    {
+        FtpInstallation,
+        ManualProxyInstallation
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuadeTia.SQLSynchronizer.Client.Core.StructureUpdaters
+{
+    interface IStructureUpdater
+    {
+        void Update();
+    }
+}
