@@ -103,7 +103,7 @@ namespace QuadeTia.SQLSynchronizer.Tests
         public static void Insert(string connectionString, string table, params object[][] rows)
         {
             var db = new DbOperator(connectionString);
-            using (var dt = db.GetData(table, 0, 0))
+            using (var dt = db.GetDataWhere(table, "1=0", 0, 0))
             {
                 foreach (var row in rows)
                 {

@@ -148,10 +148,11 @@ namespace QuadeTia.SQLSynchronizer.Tests
             var log = Path.Combine(Constants.AppDataFolderLocation, "exceptions.txt");
             var logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
 
-            var lines = Env.Run(project, 1, "download", "whole", "Item").Trim().Split('\n');
+            var output = Env.Run(project, 1, "download", "whole", "Item");
 
-            Assert.Equal("Updating structur...", lines[lines.Length - 2]);
-            Assert.Contains(lines[lines.Length - 1], File.ReadAllText(log).Substring(logged));
+            Assert.Contains("Updating structur...\nSystem.Web.Services.Protocols.SoapException", output);
+            Assert.Contains("Invalid user name or password.", output);
+            Assert.Contains("Invalid user name or password.", File.ReadAllText(log).Substring(logged));
         }
     }
 }
