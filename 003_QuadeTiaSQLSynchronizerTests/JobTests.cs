@@ -56,6 +56,8 @@ namespace QuadeTia.SQLSynchronizer.Tests
             Env.Insert(project.LocalConnectionString, "Item", items(4, 8));
             Env.Insert(project.LocalConnectionString, "Other", new object[] { 1L, "x" }, new object[] { 2L, null });
 
+            File.Delete(Constants.newDataOnlyReportFileName);
+
             var output = Env.Run(project, 0, "upload", "newdata", "Item", "Other");
 
             Assert.Contains("Item: 5 rows", output);
@@ -88,6 +90,7 @@ namespace QuadeTia.SQLSynchronizer.Tests
             Env.Script(project.LocalConnectionString, table);
             Env.Insert(project.RemoteConnString, "Item", items(1, 6));
             Env.Insert(project.LocalConnectionString, "Item", items(1, 2));
+            File.Delete(Constants.newDataOnlyReportFileName);
 
             Assert.Contains("Item: 4 rows", Env.Run(project, 0, "download", "newdata", "Item"));
 
