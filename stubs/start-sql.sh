@@ -10,15 +10,12 @@ mkdir -p "$1"
 STATE=$(cd "$1" && pwd)
 PORT=${2:-14330}
 REALM=SYNC.TEST
-KDC_PORT=${KDC_PORT:-8888}
+KDC_PORT=8888
 K=$STATE/krb5
 
 # Start afresh: stop what an earlier run left, drop the old realm.
 "$STUBS/stop.sh" "$STATE"
 up() { (exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null; }
-for p in $PORT $KDC_PORT; do
-    ! up $p || { echo "port $p is already in use by another process" >&2; exit 1; }
-done
 rm -rf "$K"
 mkdir -p "$K" "$STATE/data"
 trap '"$STUBS/stop.sh" "$STATE"' EXIT  # on failure, leave nothing running
@@ -30,7 +27,6 @@ cat > "$K/krb5.conf" <<CONF
     dns_lookup_realm = false
     dns_canonicalize_hostname = false
     rdns = false
-    forwardable = true
 [realms]
     $REALM = {
         kdc = 127.0.0.1:$KDC_PORT

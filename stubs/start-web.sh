@@ -11,7 +11,7 @@ mkdir -p "$1"
 STATE=$(cd "$1" && pwd)
 SITE=$(cd "$2" && pwd)
 PORT=${3:-8080}
-FASTCGI_PORT=${FASTCGI_PORT:-$((PORT + 1))}
+FASTCGI_PORT=$((PORT + 1))
 
 "$STUBS/stop.sh" "$STATE"  # what an earlier run left
 trap '"$STUBS/stop.sh" "$STATE"' EXIT  # on failure, leave nothing running

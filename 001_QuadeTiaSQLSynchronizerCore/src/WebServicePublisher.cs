@@ -22,23 +22,10 @@ namespace QuadeTia.SQLSynchronizer.Core {
         }
 
         /// <summary>
-        /// C#字符串字面量：ASCII字母数字原样保留，其余字符一律写成\uXXXX，
-        /// 任何文本都成为合法的字面量，也不会被asmx解析器当成指令（如 &lt;%@）
+        /// 把文本写成C#逐字字符串字面量
         /// </summary>
         private static string toLiteral(string text) {
-            if (text == null) {
-                return "null";
-            }
-            var builder = new StringBuilder("\"");
-            foreach (var c in text) {
-                if (c < 128 && char.IsLetterOrDigit(c)) {
-                    builder.Append(c);
-                }
-                else {
-                    builder.AppendFormat("\\u{0:x4}", (int)c);
-                }
-            }
-            return builder.Append('"').ToString();
+            return text == null ? "null" : "@\"" + text.Replace("\"", "\"\"") + "\"";
         }
     }
 }
