@@ -188,7 +188,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
                     var o = command.ExecuteScalar();
 
                     // 如果有就设置为TRUE
-                    if ((int)o == 1) {
+                    if (Equals(o, 1)) {
                         idExists = true;
                     }
 
@@ -232,6 +232,10 @@ namespace QuadeTia.SQLSynchronizer.Core {
                 insertBuilder = new StringBuilder(string.Format("INSERT INTO [{0}] (", quoteName(table.TableName)));
                 var first = true;
                 foreach (DataRow dr in schemaTable.Rows) {
+                    // rowversion 和计算字段由服务器生成，不插入
+                    if ((bool)dr[SchemaTableOptionalColumn.IsRowVersion] || ((bool)dr[SchemaTableOptionalColumn.IsReadOnly] && !(bool)dr[SchemaTableOptionalColumn.IsAutoIncrement])) {
+                        continue;
+                    }
                     if (first) {// 第一个字段，不增加逗号
                         first = false;
                     }
@@ -268,11 +272,11 @@ namespace QuadeTia.SQLSynchronizer.Core {
         }
 
         /// <summary>
-        /// 分隔符为“GO”
+        /// 分隔符为单独一行的“GO”
         /// </summary>
         /// <param name="script"></param>
         public void ExecuteScript(string script) {
-            var batchs = Regex.Split(script, @"\bGO\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            var batchs = Regex.Split(script, @"^\s*GO\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
             var connection = new SqlConnection(ConnectionString);
             try {
                 connection.Open();

@@ -27,7 +27,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
                     }
                 }
                 catch {
-                    // ignored
+                    throw;
                 }
             }
             finally {

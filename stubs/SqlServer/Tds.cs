@@ -112,7 +112,8 @@ class TdsWriter {
             U16(r.Cols.Count);
             foreach (var c in r.Cols) {
                 I32(0);
-                U16((c.Null ? 0x01 : 0) | (c.Ident ? 0x10 : 0x04));
+                // identity columns read-only, others of unknown updatability (as outside browse mode)
+                U16((c.Null ? 0x01 : 0) | (c.Ident ? 0x10 : 0x08));
                 TypeInfo(c);
                 BVar(c.Name);
             }

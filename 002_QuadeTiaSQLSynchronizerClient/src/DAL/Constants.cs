@@ -29,9 +29,8 @@ namespace QuadeTia.SQLSynchronizer.Client.DAL
         public static readonly string newDataOnlyReportStyleSheetFileName = string.Format(@"{0}\report-style-newDataOnlySyncResult.xslt", AppDataFolderLocation);
         public static readonly string profilePrintStyleSheetFileName = String.Format(@"{0}\report-style-Profile.xslt", AppDataFolderLocation);
         /// <summary>
-        /// documentationUrl has no trailing slash, so the page name is appended directly after
-        /// "Introduction-72".
+        /// documentationUrl has no trailing slash, so the page name is appended after a "/".
         /// </summary>
-        public static readonly string profileEditorHelpUrl = String.Format("{0}ProfileEditor.aspx", documentationUrl);
+        public static readonly string profileEditorHelpUrl = String.Format("{0}/ProfileEditor.aspx", documentationUrl);
     }
 }
