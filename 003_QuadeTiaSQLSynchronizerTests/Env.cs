@@ -52,9 +52,9 @@ namespace QuadeTia.SQLSynchronizer.Tests
         /// </summary>
         public static string Run(Profile profile, int expectedExitCode, params string[] args)
         {
-            if (!published && args[0] != "publish" && args[0] != "saveas")
+            if (args[0] != "publish" && args[0] != "saveas")
             {
-                Run(NewProject("publish"), 0, "publish");
+                Publish();
             }
             var info = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}", clientExe, Save(profile), string.Join(" ", args)))
             {
@@ -72,6 +72,14 @@ namespace QuadeTia.SQLSynchronizer.Tests
                     published = true;
                 }
                 return output;
+            }
+        }
+
+        public static void Publish()
+        {
+            if (!published)
+            {
+                Run(NewProject("publish"), 0, "publish");
             }
         }
 

@@ -1,10 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web.Services.Protocols;
 using System.Xml.Linq;
+using QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters;
 using QuadeTia.SQLSynchronizer.Client.Core.ProfileType;
 using QuadeTia.SQLSynchronizer.Client.DAL;
+using QuadeTia.SQLSynchronizer.Client.Properties;
 using Constants = QuadeTia.SQLSynchronizer.Client.DAL.Constants;
 using QuadeTia.SQLSynchronizer.Client.SqlSync;
 using QuadeTia.SQLSynchronizer.Core;
@@ -83,6 +86,23 @@ namespace QuadeTia.SQLSynchronizer.Tests
         }
 
         [Fact]
+        public void DownloadEndsWhenTheRemoteTableShrinksDuringIt()
+        {
+            var project = Env.NewProject("shrink");
+            Env.Script(project.RemoteConnString, table);
+            Env.Script(project.LocalConnectionString, table);
+            Env.Insert(project.RemoteConnString, "Item", items(1, 6));
+            Env.Publish();
+            Settings.Default.CurrentProfileFilePath = Env.Save(project);
+            var updater = new RemoteToLocalDataUpdater(project.LocalConnectionString, project.RemoteConnString, new[] { "Item" });
+            updater.ProgressChanged += (sender, e) => Env.Script(project.RemoteConnString, "DELETE FROM [Item]");
+
+            Assert.True(Task.Run(() => updater.Update()).Wait(TimeSpan.FromSeconds(30)));
+
+            Assert.Equal(new[] { "Id|Name|Flag", "1|item 1|False", "2|item 2|True" }, Env.Rows(project.LocalConnectionString, "Item"));
+        }
+
+        [Fact]
         public void DownloadNewDataOnlyCopiesRemoteRowsAboveTheLocalMaximum()
         {
             var project = Env.NewProject("downnew");
@@ -156,6 +176,9 @@ namespace QuadeTia.SQLSynchronizer.Tests
             Assert.Contains("Updating structur...\nSystem.Web.Services.Protocols.SoapException", output);
             Assert.Contains("Invalid user name or password.", output);
             Assert.Contains("Invalid user name or password.", File.ReadAllText(log).Substring(logged));
+
+            Env.Script(project.LocalConnectionString, table);
+            Assert.Contains("Invalid user name or password.", Env.Run(project, 1, "download", "newdata", "Item"));
         }
     }
 }

@@ -86,6 +86,10 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters
                 {
                     using (DataTable table = db.GetData(_tableName, startRecord, recordsAtOneTime))
                     {
+                        if (table.Rows.Count == 0)
+                        {
+                            break;
+                        }
                         table.TableName = _tableName;
                         uploadRecords(table);
                         // Advancing by the rows actually returned rather than by the chunk size

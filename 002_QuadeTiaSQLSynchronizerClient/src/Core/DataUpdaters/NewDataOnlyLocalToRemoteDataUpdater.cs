@@ -87,12 +87,13 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters
                 // total are left for a later run.
                 int totalRecords = dbOp.GetTotalRecordsWhere(_tableName, condition);
                 int recordsUploaded = 0;
-                // Paging uses the running uploaded count as offset; if a chunk came back empty the
-                // count would not advance.
+                // Paging uses the running uploaded count as offset; a chunk that comes back empty
+                // ends the loop.
                 while (recordsUploaded < totalRecords)
                 {
                     using (DataTable dt = dbOp.GetDataWhere(_tableName, condition, recordsUploaded, recordsAtOneTime))
                     {
+                        if (dt.Rows.Count == 0) break;
                         dt.TableName = _tableName;
                         uploadRecords(dt);
                         recordsUploaded += dt.Rows.Count;

@@ -57,6 +57,7 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters
                 catch (Exception ex)
                 {
                     Trace.WriteLine(ex.ToString());
+                    throw;
                 }
             }
             finally
@@ -97,6 +98,8 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters
                 while (i < totalCount)
                 {
                     var recordsCount = downloadRecords(where, i, recordsAtOneTime);
+                    if (recordsCount == 0)
+                        break;
                     i += recordsCount;
                     _du.OnProgressChanged(new ProgressChangedEventArgs(i * 100 / totalCount, null));
                 }

@@ -74,6 +74,8 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters
                 while (i < totalCount)
                 {
                     var recordsCount = downloadRecords(i, recordsAtOneTime);
+                    if (recordsCount == 0)
+                        break;
                     i += recordsCount;
                     _du.OnProgressChanged(new ProgressChangedEventArgs(i * 100 / totalCount, null));
                 }
