@@ -140,7 +140,7 @@ CREATE TABLE [Parent] ([Id] int IDENTITY(1,1) NOT NULL, [Name] nvarchar(50) NULL
 GO
 ALTER TABLE [Parent] ADD CONSTRAINT [PK_Parent] PRIMARY KEY ([Id])
 GO
-CREATE TABLE [Child] ([Id] int IDENTITY(1,1) NOT NULL, [ParentId] int NOT NULL, [Amount] decimal(10,2) NULL, [Created] datetime NULL)
+CREATE TABLE [Child] ([Id] int IDENTITY(1,1) NOT NULL, [ParentId] int NOT NULL, [Amount] decimal(10,2) NULL, [Created On] datetime NULL)
 GO
 ALTER TABLE [Child] ADD CONSTRAINT [PK_Child] PRIMARY KEY ([Id])
 GO

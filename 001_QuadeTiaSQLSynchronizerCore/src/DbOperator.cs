@@ -250,11 +250,11 @@ namespace QuadeTia.SQLSynchronizer.Core {
                     insertBuilder.Append(quoteName(name));
                     insertBuilder.Append("]");
                     // 值
-                    valueBuilder.Append("@");
-                    valueBuilder.Append(name);
+                    valueBuilder.Append("@p");
+                    valueBuilder.Append(cmd.Parameters.Count);
                     // 创建参数                        
                     var param = new SqlParameter {
-                        ParameterName = "@" + name, // 参数名称
+                        ParameterName = "@p" + cmd.Parameters.Count, // 参数名称（按序号，字段名可含空格）
                         SourceColumn = name, // 字段名
                         SourceVersion = DataRowVersion.Current, // 数据行的当前数据
                         Direction = ParameterDirection.Input, // 输入参数
