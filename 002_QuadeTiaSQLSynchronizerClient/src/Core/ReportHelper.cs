@@ -32,6 +32,7 @@ namespace QuadeTia.SQLSynchronizer.Client.Core
             }
             catch
             {
+                throw;
             }
         }
     }
