@@ -16,18 +16,18 @@ namespace QuadeTia.SQLSynchronizer.Core {
         const string modulesQuery = "SELECT o.name, o.type, m.definition FROM sys.sql_modules m JOIN sys.objects o ON o.object_id = m.object_id WHERE o.is_ms_shipped = 0 ORDER BY o.type, o.name";
 
         public static DataTable GenerateScript(string connectionString) {
-            var resv = new DataTable("Scripts");
-            resv.Columns.Add("FileName", typeof(string));
-            resv.Columns.Add("Script", typeof(string));
-            resv.PrimaryKey = new[] { resv.Columns["FileName"] };
+            var scripts = new DataTable("Scripts");
+            scripts.Columns.Add("FileName", typeof(string));
+            scripts.Columns.Add("Script", typeof(string));
+            scripts.PrimaryKey = new[] { scripts.Columns["FileName"] };
 
             using (var connection = new SqlConnection(connectionString)) {
                 connection.Open();
-                scriptTables(query(connection, columnsQuery), resv);
-                scriptKeys(query(connection, keysQuery), resv);
-                scriptModules(query(connection, modulesQuery), resv);
+                scriptTables(query(connection, columnsQuery), scripts);
+                scriptKeys(query(connection, keysQuery), scripts);
+                scriptModules(query(connection, modulesQuery), scripts);
             }
-            return resv;
+            return scripts;
         }
 
         static DataTable query(SqlConnection connection, string sql) {
@@ -65,7 +65,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
             }
         }
 
-        static void scriptTables(DataTable columns, DataTable resv) {
+        static void scriptTables(DataTable columns, DataTable scripts) {
             var tables = new Dictionary<string, List<string>>();
             var order = new List<string>();
             foreach (DataRow dr in columns.Rows) {
@@ -83,7 +83,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
             }
 
             foreach (var table in order) {
-                using (var writer = new StrangeTableWriter(Path.Combine("Tables", table + ".sql"), resv)) {
+                using (var writer = new ScriptTableWriter(Path.Combine("Tables", table + ".sql"), scripts)) {
                     writer.WriteLine("IF OBJECT_ID({0}, N'U') IS NOT NULL DROP TABLE {1}", quoteString(quoteName(table)), quoteName(table));
                     writer.WriteLine("GO");
                     writer.WriteLine("CREATE TABLE {0} (", quoteName(table));
@@ -94,7 +94,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
             }
         }
 
-        static void scriptKeys(DataTable keys, DataTable resv) {
+        static void scriptKeys(DataTable keys, DataTable scripts) {
             var rows = keys.Rows;
             for (int i = 0; i < rows.Count; ) {
                 var name = (string)rows[i]["CONSTRAINT_NAME"];
@@ -122,7 +122,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
                     definition = string.Format("{0} ({1})", type, string.Join(", ", columns.ToArray()));
                 }
 
-                using (var writer = new StrangeTableWriter(Path.Combine(Path.Combine("Tables", folder), name + ".sql"), resv)) {
+                using (var writer = new ScriptTableWriter(Path.Combine(Path.Combine("Tables", folder), name + ".sql"), scripts)) {
                     writer.WriteLine("IF OBJECT_ID({0}, N'U') IS NOT NULL{1} AND OBJECT_ID({2}) IS NULL ALTER TABLE {3} ADD CONSTRAINT {4} {5}",
                         quoteString(quoteName(table)), condition, quoteString(quoteName(name)), quoteName(table), quoteName(name), definition);
                     writer.WriteLine("GO");
@@ -130,7 +130,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
             }
         }
 
-        static void scriptModules(DataTable modules, DataTable resv) {
+        static void scriptModules(DataTable modules, DataTable scripts) {
             foreach (DataRow dr in modules.Rows) {
                 var name = (string)dr["name"];
                 string folder, kind;
@@ -153,7 +153,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
                         break;
                 }
 
-                using (var writer = new StrangeTableWriter(Path.Combine(folder, name + ".sql"), resv)) {
+                using (var writer = new ScriptTableWriter(Path.Combine(folder, name + ".sql"), scripts)) {
                     writer.WriteLine("IF OBJECT_ID({0}) IS NOT NULL DROP {1} {2}", quoteString(quoteName(name)), kind, quoteName(name));
                     writer.WriteLine("GO");
                     writer.WriteLine(dr["definition"]);

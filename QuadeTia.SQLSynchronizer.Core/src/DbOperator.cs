@@ -276,13 +276,13 @@ namespace QuadeTia.SQLSynchronizer.Core {
         /// </summary>
         /// <param name="script"></param>
         public void ExecuteScript(string script) {
-            var batchs = Regex.Split(script, @"^\s*GO\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
+            var batches = Regex.Split(script, @"^\s*GO\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
             var connection = new SqlConnection(ConnectionString);
             try {
                 connection.Open();
 
                 using (var command = connection.CreateCommand()) {
-                    foreach (var t in batchs) {
+                    foreach (var t in batches) {
                         if (string.IsNullOrEmpty(t.Trim())) {
                             continue;
                         }
@@ -345,11 +345,11 @@ namespace QuadeTia.SQLSynchronizer.Core {
                     cmd.CommandText = "sp_fkeys";
                     cmd.Parameters.Add("@pktable_name", SqlDbType.NVarChar).Value = fkTable;
 
-                    using (var ds = new DataTable()) {
+                    using (var dt = new DataTable()) {
                         using (var da = new SqlDataAdapter(cmd)) {
-                            da.Fill(ds);
+                            da.Fill(dt);
                         }
-                        foreach (DataRow dr in ds.Rows) {
+                        foreach (DataRow dr in dt.Rows) {
                             using (var command = connection.CreateCommand()) {
                                 command.CommandText = string.Format("alter table [{0}] drop constraint [{1}]",
                                     quoteName(dr["FKTABLE_NAME"].ToString()), quoteName(dr["FK_NAME"].ToString()));
@@ -367,23 +367,23 @@ namespace QuadeTia.SQLSynchronizer.Core {
         }
 
         public List<string> GetRelatedTables(string table) {
-            var resv = new List<string>();
-            dfs(table, resv);
-            return resv;
+            var relatedTables = new List<string>();
+            dfs(table, relatedTables);
+            return relatedTables;
         }
 
-        void dfs(string table, List<string> resv) {
+        void dfs(string table, List<string> relatedTables) {
 
-            if (Util.Exists(resv.ToArray(), table)) {
+            if (Util.Exists(relatedTables, table)) {
                 return;
             }
 
-            resv.Add(table);
-            var parent = new List<string>();
-            parent.AddRange(getParentTables(table));
-            parent.AddRange(getChildTables(table));
-            foreach (var p in parent) {
-                dfs(p, resv);
+            relatedTables.Add(table);
+            var related = new List<string>();
+            related.AddRange(getParentTables(table));
+            related.AddRange(getChildTables(table));
+            foreach (var p in related) {
+                dfs(p, relatedTables);
             }
         }
 
@@ -421,8 +421,8 @@ namespace QuadeTia.SQLSynchronizer.Core {
         }
 
         public long? GetMaxIdValue(string tableName) {
-            var tableName2 = GetIdentityColumnName(tableName);
-            if (tableName2 == null) {
+            var identityColumnName = GetIdentityColumnName(tableName);
+            if (identityColumnName == null) {
                 throw new Exception("table has no identity column");
             }
 
@@ -432,7 +432,7 @@ namespace QuadeTia.SQLSynchronizer.Core {
 
                 object o;
                 using (var command = connection.CreateCommand()) {
-                    command.CommandText = string.Format("select max([{0}]) from [{1}]", quoteName(tableName2), quoteName(tableName));
+                    command.CommandText = string.Format("select max([{0}]) from [{1}]", quoteName(identityColumnName), quoteName(tableName));
                     o = command.ExecuteScalar();
                 }
                 return (o == null || o is DBNull) ? null : (long?)Convert.ToInt64(o);

@@ -4,14 +4,14 @@ using System.Text;
 
 namespace QuadeTia.SQLSynchronizer.Core
 {
-    class StrangeTableWriter : StreamWriter
+    class ScriptTableWriter : StreamWriter
     {
         readonly string _path;
-        readonly DataTable _resv;
-        public StrangeTableWriter(string path,  DataTable resv)
+        readonly DataTable _scriptTable;
+        public ScriptTableWriter(string path,  DataTable scriptTable)
             : base(new MemoryStream()) {
             _path = path;
-            _resv = resv;
+            _scriptTable = scriptTable;
         }
 
         protected override void Dispose(bool disposing) {
@@ -22,7 +22,7 @@ namespace QuadeTia.SQLSynchronizer.Core
                     using (MemoryStream stream = (MemoryStream)BaseStream) {
                         objects = new object[] { _path,  Encoding.UTF8.GetString(stream.ToArray()) };
                     }
-                    _resv.LoadDataRow(objects, true);
+                    _scriptTable.LoadDataRow(objects, true);
                 }
             } finally {
                 base.Dispose(disposing);
