@@ -64,7 +64,7 @@ namespace QuadeTia.SQLSynchronizer.Client
         /// The product attribute value feeds the per-user data folder name in Constants, so
         /// changing it moves where reports and style sheets are looked for.
         /// </summary>
-        public static string ProductKey
+        public static string Product
         {
             get
             {

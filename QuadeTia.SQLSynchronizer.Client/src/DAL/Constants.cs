@@ -13,7 +13,7 @@ namespace QuadeTia.SQLSynchronizer.Client.DAL
         /// Static initializers run in textual order, so productId must be declared before the
         /// folder paths built from it.
         /// </summary>
-        readonly private static string productId = AssemblyInfo.ProductKey;
+        readonly private static string productId = AssemblyInfo.Product;
         readonly private static string ApplicationDataFolderExtension = String.Format("\\QuadeTia\\{0}", productId);
         /// <summary>
         /// Gives something like "C:\Users\x\AppData\Roaming\QuadeTia\&lt;product&gt;"; the report

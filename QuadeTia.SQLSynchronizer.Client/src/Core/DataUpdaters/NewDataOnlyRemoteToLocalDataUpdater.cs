@@ -9,7 +9,7 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters
     class NewDataOnlyRemoteToLocalDataUpdater : DataUpdater
     {
         ///<summary>
-        /// Initializes a new instance of the NewDataOnlyRemoveToLocalDataUpdater class with the target (repl subscription local serer), 
+        /// Initializes a new instance of the NewDataOnlyRemoteToLocalDataUpdater class with the target (repl subscription local serer), 
         ///source replication publisher server (remote), the user name and password to authenticate to the remote server.
         ///This class is used when an installation (that has sync-ed before) is doing a sync to download newer data that we do not already have in the target
         ///database.

@@ -10,7 +10,7 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.DataUpdaters
     class RemoteToLocalDataUpdater : DataUpdater
     {
         ///<summary>
-        /// Initializes a new instance of the RemoveToLocalDataUpdater class with the target (repl subscription local serer), 
+        /// Initializes a new instance of the RemoteToLocalDataUpdater class with the target (repl subscription local serer), 
         ///source replication publisher server (remote), the user name and password to authenticate to the remote server.
         ///</summary>
         public RemoteToLocalDataUpdater(string localConnectionString, string remoteConnectionString, string[] selectedSourceTables)

@@ -84,9 +84,7 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.ProfileType
             {
                 var uri = new Uri(RemoteWebSiteRootUrl);
 
-                var uri2 = new Uri(uri, "/QuadeTiaSqlSyncService.asmx");
-
-                return uri2.ToString();
+                return new Uri(uri, "/QuadeTiaSqlSyncService.asmx").ToString();
             }
         }
 
@@ -211,7 +209,7 @@ namespace QuadeTia.SQLSynchronizer.Client.Core.ProfileType
                 }
                 finally
                 {
-                    if (xtw != null) ((IDisposable)xtw).Dispose();
+                    if (xtw != null) xtw.Dispose();
                 }
             }
         }
